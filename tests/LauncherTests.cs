@@ -85,8 +85,7 @@ namespace NakornNirun.Client.Tests
         public void LaunchStartsTheRuntimeOnTheGamePage()
         {
             string runtime = PutRuntime(client);
-            string profile = Path.Combine(client, "profile");
-            Directory.CreateDirectory(profile);
+            string profile = Directory.CreateDirectory(Path.Combine(client, "profile")).FullName;
             File.WriteAllText(Path.Combine(client, "config.ini"), "ServerHost=game.test\nWebPort=8080\nZoneId=2\n");
 
             string[] lines = Run("Somchai Jaidee");
@@ -128,8 +127,7 @@ namespace NakornNirun.Client.Tests
         public void RuntimeAndProfileFallBackToTheDevTree()
         {
             string runtime = PutRuntime(devTree);
-            string profile = Path.Combine(devTree, "profile");
-            Directory.CreateDirectory(profile);
+            string profile = Directory.CreateDirectory(Path.Combine(devTree, "profile")).FullName;
 
             string[] lines = Run();
 
@@ -149,8 +147,7 @@ namespace NakornNirun.Client.Tests
         public void StaleLocksAndSessionsAreRemovedAndOtherProfileFilesStay()
         {
             PutRuntime(client);
-            string profile = Path.Combine(client, "profile");
-            Directory.CreateDirectory(profile);
+            string profile = Directory.CreateDirectory(Path.Combine(client, "profile")).FullName;
             foreach (string name in new[] { "parent.lock", "sessionCheckpoints.json", "sessionstore.js", "sessionstore-backups", "prefs.js" })
             {
                 File.WriteAllText(Path.Combine(profile, name), "");
@@ -159,7 +156,7 @@ namespace NakornNirun.Client.Tests
             Run();
 
             Assert.Equal(new[] { "prefs.js" }, Directory.GetFiles(profile).Select(Path.GetFileName));
-            Assert.True(Log.IndexOf("Cleaned parent.lock") < Log.IndexOf("Starting Process"));
+            Assert.InRange(Log.IndexOf("Cleaned parent.lock"), 0, Log.IndexOf("Starting Process"));
         }
 
         [Fact]
